@@ -25,7 +25,7 @@ internal sealed class CancelHandler(
         var command = context.Content;
         // The fence is written before the stop, so nothing of this generation can be picked up
         // again after the cancel.
-        await store.FenceAsync(command.Job.JobId, command.Job.Generation, priority: true, ct);
+        await store.FenceAsync(command.Job.JobId, command.Job.Generation, cancel: true, ct);
         // The wait is DrainTimeout, and the control consumer's AckWait is one minute longer, so
         // the stop finishes before redelivery.
         if (await registry.CancelJobAsync(command.Job.JobId, options.Value.DrainTimeout))

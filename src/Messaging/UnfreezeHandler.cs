@@ -31,7 +31,7 @@ internal sealed class UnfreezeHandler(
         // Принудительное снятие: поколение задачи отсекается, её исполнение останавливается.
         if (command.Force)
         {
-            await store.FenceAsync(job.JobId, job.Generation, priority: true, ct);
+            await store.FenceAsync(job.JobId, job.Generation, cancel: true, ct);
             await registry.CancelJobAsync(job.JobId, options.Value.DrainTimeout);
             Logger.LogWarning("TenantTransfer: ручное снятие блокировки задачи {JobId}", job.JobId);
         }

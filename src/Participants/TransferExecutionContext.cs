@@ -49,9 +49,9 @@ public sealed class TransferExecutionContext
     public TableFilterContext Filter => new(Job, Since);
 
     /// <summary>Сообщить о ходе шага.</summary>
-    public Task ReportProgressAsync(string step, long processedRows, long? totalRows,
-        CancellationToken ct) =>
-        _reportProgress(step, processedRows, totalRows, ct);
+    public Task ReportProgressAsync(string step, long processed, long? totalRows = null,
+        CancellationToken ct = default) =>
+        _reportProgress(step, processed, totalRows, ct);
 
     /// <summary>
     /// Уже сделанный шаг этой команды в журнале или null, если шаг ещё не записан.
