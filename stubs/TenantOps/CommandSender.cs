@@ -1,7 +1,9 @@
 // Stand-in for tenant-ops (not rebuilt): publishes one command and follows its events.
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Unicode;
 using Elladex.Messaging.TenantOps;
 using Elladex.Messaging.TenantOps.Events;
 using Elladex.Nats;
@@ -15,6 +17,7 @@ namespace TenantOps;
 public static class CommandSender
 {
     private const string Stream = "TENANT_OPS";
+    private static readonly JsonSerializerOptions Readable = new() { Encoder = JavaScriptEncoder.Create(UnicodeRanges.All) };
 
     /// <summary>
     /// Публикует команду (поле <c>type</c> — имя типа команды; без <c>commandId</c> он создаётся)
@@ -45,11 +48,12 @@ public static class CommandSender
         }, ct);
         await foreach (var msg in events.ConsumeAsync<byte[]>(cancellationToken: ct))
         {
+            // nats-server 2.9 does not apply the consumer's subject filter, so other subjects are skipped here.
             var @event = JsonNode.Parse(msg.Data)!;
-            if (@event["commandId"]?.GetValue<Guid>() != commandId)
+            if (msg.Subject != TenantOpsJetStreamSubjects.Events.Subject || @event["commandId"]?.GetValue<Guid>() != commandId)
                 continue;
             var eventType = msg.Headers?[NssWire.TypeHeader].ToString();
-            print($"{eventType} {@event.ToJsonString()}");
+            print($"{eventType} {@event.ToJsonString(Readable)}");
             if (eventType == nameof(CommandCompletedEvent))
                 return @event.Deserialize<CommandCompletedEvent>(NssWire.Json)!;
         }
