@@ -74,9 +74,10 @@ internal sealed class TransferCommandExecutor(
         var context = new TransferExecutionContext(command, store,
             (step, processed, total, ct) => publisher.ProgressAsync(command, step, processed, total, ct));
         var ct = cancellation.Token;
+        object? result;
         try
         {
-            object? result = command switch
+            result = command switch
             {
                 PreflightCommand => await participant.PreflightAsync(context, ct),
                 PrepareCommand prepare => await participant.PrepareAsync(context, prepare, ct),
@@ -85,9 +86,6 @@ internal sealed class TransferCommandExecutor(
                 PurgeCommand purge => await PurgeAsync(context, purge, ct),
                 _ => throw new InvalidOperationException("Неизвестная команда " + row.CommandType)
             };
-            await StopAsync(beating, heartbeat);
-            await store.CompleteAsync(row.CommandId, result, stoppingToken);
-            await publisher.CompletedAsync(command, result, stoppingToken);
         }
         // On shutdown nothing is reported: the heartbeat ends with the host's token and the row
         // stays running.
@@ -98,7 +96,14 @@ internal sealed class TransferCommandExecutor(
             logger.LogWarning(exception, "TenantTransfer: {Command} задачи {JobId} не выполнена", row.CommandType, row.JobId);
             await store.FailAsync(row.CommandId, error, stoppingToken);
             await publisher.FailedAsync(command, error, stoppingToken);
+            return;
         }
+
+        // Only the run itself is caught above, so a failure while reporting success never marks the
+        // row failed.
+        await StopAsync(beating, heartbeat);
+        await store.CompleteAsync(row.CommandId, result, stoppingToken);
+        await publisher.CompletedAsync(command, result, stoppingToken);
     }
 
     private async Task<object?> PurgeAsync(TransferExecutionContext context, PurgeCommand command, CancellationToken ct)
