@@ -68,7 +68,7 @@ internal sealed class TransferCommandExecutor(
         await store.FenceAsync(row.JobId, row.Generation, cancel: false, stoppingToken);
 
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
-        using var run = registry.Register(row.JobId, cancellation);
+        using var run = registry.Register(row.JobId, row.Generation, cancellation);
         using var beating = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token);
         var heartbeat = HeartbeatAsync(command, beating.Token);
         var context = new TransferExecutionContext(command, store,

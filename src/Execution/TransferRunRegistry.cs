@@ -8,9 +8,9 @@ internal sealed class TransferRunRegistry
     private readonly Dictionary<Guid, List<Run>> _runs = [];
 
     /// <summary>Регистрирует исполнение команды задачи; Dispose снимает его по окончании.</summary>
-    public IDisposable Register(Guid jobId, CancellationTokenSource cancellation)
+    public IDisposable Register(Guid jobId, int generation, CancellationTokenSource cancellation)
     {
-        var run = new Run(this, jobId, cancellation);
+        var run = new Run(this, jobId, generation, cancellation);
         lock (_runs)
         {
             if (!_runs.TryGetValue(jobId, out var runs))
@@ -22,13 +22,14 @@ internal sealed class TransferRunRegistry
     }
 
     /// <summary>
-    /// Отменяет исполнения задачи; true — ни одного не осталось за отведённое время.
+    /// Отменяет исполнения задачи этого и прежних поколений; true — ни одного не осталось за
+    /// отведённое время.
     /// </summary>
-    public async Task<bool> CancelJobAsync(Guid jobId, TimeSpan timeout)
+    public async Task<bool> CancelJobAsync(Guid jobId, int generation, TimeSpan timeout)
     {
         Run[] runs;
         lock (_runs)
-            runs = _runs.TryGetValue(jobId, out var list) ? [.. list] : [];
+            runs = _runs.TryGetValue(jobId, out var list) ? [.. list.Where(run => run.Generation <= generation)] : [];
         if (runs.Length == 0)
             return true;
 
@@ -45,8 +46,10 @@ internal sealed class TransferRunRegistry
         }
     }
 
-    private sealed class Run(TransferRunRegistry registry, Guid jobId, CancellationTokenSource cancellation) : IDisposable
+    private sealed class Run(TransferRunRegistry registry, Guid jobId, int generation, CancellationTokenSource cancellation) : IDisposable
     {
+        public int Generation { get; } = generation;
+
         public CancellationTokenSource Cancellation { get; } = cancellation;
 
         public TaskCompletionSource Ended { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -28,7 +28,7 @@ internal sealed class CancelHandler(
         await store.FenceAsync(command.Job.JobId, command.Job.Generation, cancel: true, ct);
         // The wait is DrainTimeout, and the control consumer's AckWait is one minute longer, so
         // the stop finishes before redelivery.
-        if (await registry.CancelJobAsync(command.Job.JobId, options.Value.DrainTimeout))
+        if (await registry.CancelJobAsync(command.Job.JobId, command.Job.Generation, options.Value.DrainTimeout))
             await publisher.CompletedAsync(command, null, ct);
         else
             await publisher.FailedAsync(command, "Исполняемая команда не остановилась за отведённое время", ct);

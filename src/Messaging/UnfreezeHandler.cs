@@ -32,7 +32,7 @@ internal sealed class UnfreezeHandler(
         if (command.Force)
         {
             await store.FenceAsync(job.JobId, job.Generation, cancel: true, ct);
-            await registry.CancelJobAsync(job.JobId, options.Value.DrainTimeout);
+            await registry.CancelJobAsync(job.JobId, job.Generation, options.Value.DrainTimeout);
             Logger.LogWarning("TenantTransfer: ручное снятие блокировки задачи {JobId}", job.JobId);
         }
         // The lock is released by what is recorded as frozen for this job, not by the command's

@@ -198,9 +198,9 @@ public abstract class TableTransferParticipant : ITransferParticipant
     {
         var job = context.Job;
 
-        // With no purge tables this is a no-op, even when the command names a side that lacks a
-        // target.
-        if (!PurgeTables(job).Any())
+        // A host that does not participate, or one with no purge tables, does nothing, even when
+        // the command names a side that lacks a target.
+        if (!Participates(job) || !PurgeTables(job).Any())
             return;
 
         // очищается только указанный purge_side; у sync эта задача доходит сюда дважды, по одной на сторону

@@ -135,7 +135,7 @@ internal sealed class TransferInboxStore
             "INSERT INTO tenant_transfer_fence (job_id, generation, cancelled) VALUES (@job_id, @generation, @cancelled)" +
             " ON CONFLICT (job_id) DO UPDATE" +
             "     SET generation = GREATEST(tenant_transfer_fence.generation, EXCLUDED.generation)," +
-            "         cancelled = EXCLUDED.cancelled OR (tenant_transfer_fence.cancelled AND tenant_transfer_fence.generation >= EXCLUDED.generation)," +
+            "         cancelled = (EXCLUDED.cancelled AND EXCLUDED.generation >= tenant_transfer_fence.generation) OR (tenant_transfer_fence.cancelled AND tenant_transfer_fence.generation >= EXCLUDED.generation)," +
             "         updated_at = NOW()", connection, transaction);
         upsert.Parameters.AddWithValue("job_id", jobId);
         upsert.Parameters.AddWithValue("generation", generation);

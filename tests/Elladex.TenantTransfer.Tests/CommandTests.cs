@@ -121,6 +121,11 @@ public sealed class CommandTests(TransferFixture fixture)
         Assert.Equal("departments:2/2/True notes:2/2/True", await VerifyAsync(host, job));
 
         await ExecAsync(target, $"INSERT INTO audit_log (company_id, message) VALUES ('{A}', 'a'), ('{B}', 'b'); INSERT INTO currencies VALUES ('EUR', 'Евро')");
+        var participant = (TestParticipant)host.Get<ITransferParticipant>();
+        participant.Participating = false;
+        Assert.True((await host.SendAsync(new PurgeCommand { CommandId = Guid.NewGuid(), Job = job, Side = PurgeSide.Target })).Succeeded);
+        Assert.Equal(2L, await ScalarAsync<long>(target, "SELECT count(*) FROM departments"));
+        participant.Participating = true;
         var purged = await host.SendAsync(new PurgeCommand { CommandId = Guid.NewGuid(), Job = job, Side = PurgeSide.Target });
         Assert.True(purged.Succeeded, purged.Error);
         Assert.Equal(0L, await ScalarAsync<long>(target, $"SELECT (SELECT count(*) FROM departments) + (SELECT count(*) FROM notes) + (SELECT count(*) FROM audit_log WHERE company_id = '{A}')"));
@@ -144,6 +149,8 @@ public sealed class CommandTests(TransferFixture fixture)
         await PublishAsync(host, stale);
         var next = Job(source, target, [A], jobId: prepare.Job.JobId, generation: 3);
         Assert.True((await host.SendAsync(new PrepareCommand { CommandId = Guid.NewGuid(), Job = next })).Succeeded);
+        Assert.True((await host.SendAsync(new CancelCommand { CommandId = Guid.NewGuid(), Job = prepare.Job }, control: true)).Succeeded);
+        Assert.True((await host.SendAsync(new PrepareCommand { CommandId = Guid.NewGuid(), Job = next })).Succeeded);
 
         Assert.Equal(1L, await ScalarAsync<long>(host.Database, $"SELECT count(*) FROM tenant_transfer_inbox WHERE command_id = '{prepare.CommandId}'"));
         Assert.Equal("rejected", await ScalarAsync<string>(host.Database, $"SELECT status FROM tenant_transfer_inbox WHERE command_id = '{stale.CommandId}'"));
@@ -163,14 +170,18 @@ public sealed class CommandTests(TransferFixture fixture)
         })
         {
             participant.Held = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            var job = Job(source, target, [A]);
-            var running = host.SendAsync(new CopyCommand { CommandId = Guid.NewGuid(), Job = job });
+            var job = Job(source, target, [A], generation: 2);
+            var copy = new CopyCommand { CommandId = Guid.NewGuid(), Job = job };
+            var running = host.SendAsync(copy);
             await participant.Held.Task.WaitAsync(TimeSpan.FromSeconds(30));
             participant.Held = null;
             var pending = new CopyCommand { CommandId = Guid.NewGuid(), Job = job };
             await PublishAsync(host, pending);
             await FreezeTests.WaitAsync(async () => await ScalarAsync<long>(host.Database,
                 $"SELECT count(*) FROM tenant_transfer_inbox WHERE command_id = '{pending.CommandId}'") == 1);
+
+            Assert.True((await host.SendAsync(stop(Job(source, target, [A], jobId: job.JobId)), control: true)).Succeeded);
+            Assert.Equal("running", await ScalarAsync<string>(host.Database, $"SELECT status FROM tenant_transfer_inbox WHERE command_id = '{copy.CommandId}'"));
 
             var stopped = await host.SendAsync(stop(job), control: true);
 

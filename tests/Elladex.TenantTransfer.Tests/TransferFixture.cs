@@ -155,11 +155,15 @@ public sealed class TestHost(IHost host, string service, string database, Transf
     }
 }
 
-/// <summary>The example service's participant; a copy can be held until cancelled.</summary>
+/// <summary>The example service's participant; a copy can be held until cancelled, and the host can be left out.</summary>
 public sealed class TestParticipant(ITransferConnectionFactory connections, TransferTableCopier copier)
     : ExampleParticipant(connections, copier)
 {
     public TaskCompletionSource? Held { get; set; }
+
+    public bool Participating { get; set; } = true;
+
+    protected override bool Participates(TransferJobContext job) => Participating;
 
     protected override async Task<Persistence.StepJournalEntry> CopyTableAsync(
         Participants.TransferExecutionContext context, NpgsqlConnection source, NpgsqlConnection target,
