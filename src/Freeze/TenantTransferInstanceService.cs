@@ -209,7 +209,7 @@ public sealed class TenantTransferInstanceService : BackgroundService
     private void LogUnavailable(Exception exception)
     {
         // Таблица реестра еще не создана: это ожидаемый режим до появления схемы.
-        if (exception is PostgresException { SqlState: "42P01" })
+        if (exception is PostgresException { SqlState: PostgresErrorCodes.UndefinedTable })
         {
             _logger.LogDebug("TenantTransfer: ожидаем схему исполнителя команд");
             return;

@@ -38,7 +38,7 @@ internal sealed class TenantTransferMigrator : IHostedService
             {
                 await command.ExecuteNonQueryAsync(cancellationToken);
             }
-            catch (PostgresException ex) when (ex.SqlState is "23505" or "42P07")
+            catch (PostgresException ex) when (ex.SqlState is PostgresErrorCodes.UniqueViolation or PostgresErrorCodes.DuplicateTable)
             {
                 // The second run succeeds because the table now exists.
                 await command.ExecuteNonQueryAsync(cancellationToken);
