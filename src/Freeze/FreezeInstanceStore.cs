@@ -42,9 +42,8 @@ internal sealed class FreezeInstanceStore(TenantTransferOptions options)
 
 		await using NpgsqlCommand command = new("SELECT EXISTS (SELECT 1 FROM tenant_transfer_freeze_ack WHERE job_id = @job AND generation = @generation AND instance_id = @id)", connection);
 		AddKey(command, jobId, generation, instanceId);
-		object? value = await command.ExecuteScalarAsync(ct);
 		// EXISTS always yields exactly one non-null boolean.
-		return (bool)value!;
+		return (bool)(await command.ExecuteScalarAsync(ct))!;
 	}
 
 	/// <summary>

@@ -53,12 +53,7 @@ public sealed class TenantTransferInstanceService : BackgroundService
     /// <inheritdoc />
     protected override Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        var loops = new[]
-        {
-            HeartbeatLoopAsync(stoppingToken),
-            PollLoopAsync(stoppingToken)
-        };
-        return Task.WhenAll(loops);
+        return Task.WhenAll(HeartbeatLoopAsync(stoppingToken), PollLoopAsync(stoppingToken));
     }
 
     internal async Task HeartbeatAsync(CancellationToken ct)

@@ -34,8 +34,7 @@ internal sealed class TenantWriteBarrier : ITenantWriteBarrier
 
     public async ValueTask<IDisposable> BeginWriteAsync(Guid companyId, CancellationToken ct = default)
     {
-        var scope = await TryBeginWriteAsync(companyId, ct);
-        return scope ?? throw new TenantFrozenException(companyId);
+        return await TryBeginWriteAsync(companyId, ct) ?? throw new TenantFrozenException(companyId);
     }
 
     public async ValueTask<IDisposable> TryBeginWriteAsync(Guid companyId, CancellationToken ct = default)
