@@ -16,7 +16,14 @@ internal sealed class FreezeInstanceStore(TenantTransferOptions options)
 		// Acks are purged before their instances because the ack delete finds stale ids through
 		// tenant_transfer_instances; swapping the two statements would leave those acks with no
 		// instance row to match.
-		await using NpgsqlCommand command = new("INSERT INTO tenant_transfer_instances (instance_id, host) VALUES (@id, @host)\r\nON CONFLICT (instance_id) DO UPDATE SET heartbeat_at = clock_timestamp(), host = EXCLUDED.host;\r\nDELETE FROM tenant_transfer_freeze_ack WHERE instance_id IN\r\n    (SELECT instance_id FROM tenant_transfer_instances WHERE heartbeat_at < clock_timestamp() - @retention);\r\nDELETE FROM tenant_transfer_instances WHERE heartbeat_at < clock_timestamp() - @retention;", connection);
+		await using NpgsqlCommand command = new(
+			"""
+			INSERT INTO tenant_transfer_instances (instance_id, host) VALUES (@id, @host)
+			ON CONFLICT (instance_id) DO UPDATE SET heartbeat_at = clock_timestamp(), host = EXCLUDED.host;
+			DELETE FROM tenant_transfer_freeze_ack WHERE instance_id IN
+			    (SELECT instance_id FROM tenant_transfer_instances WHERE heartbeat_at < clock_timestamp() - @retention);
+			DELETE FROM tenant_transfer_instances WHERE heartbeat_at < clock_timestamp() - @retention;
+			""", connection);
 		command.Parameters.AddWithValue("id", instanceId);
 		command.Parameters.AddWithValue("host", host);
 		// Rows are kept for ten TTLs, e.g. a 30 s TTL keeps them 5 min. PendingAsync already
@@ -75,7 +82,10 @@ internal sealed class FreezeInstanceStore(TenantTransferOptions options)
 		if (sameGeneration)
 		{
 			await using NpgsqlCommand command = new(
-				"INSERT INTO tenant_transfer_freeze_ack (job_id, generation, instance_id, error)\r\nVALUES (@job, @generation, @id, @error) ON CONFLICT DO NOTHING", connection, transaction);
+				"""
+				INSERT INTO tenant_transfer_freeze_ack (job_id, generation, instance_id, error)
+				VALUES (@job, @generation, @id, @error) ON CONFLICT DO NOTHING
+				""", connection, transaction);
 			AddKey(command, first.JobId, first.Generation, instanceId);
 			// The explicit Text type lets a null error bind as a typed parameter.
 			command.Parameters.AddWithValue("error", NpgsqlTypes.NpgsqlDbType.Text, error is null ? DBNull.Value : error);
@@ -95,7 +105,16 @@ internal sealed class FreezeInstanceStore(TenantTransferOptions options)
 		await connection.OpenAsync(ct);
 
 		// Errored acks still count as pending, and instances past one TTL drop out.
-		await using NpgsqlCommand command = new("SELECT i.instance_id, i.host, a.error\r\nFROM tenant_transfer_instances i\r\nLEFT JOIN tenant_transfer_freeze_ack a\r\n    ON a.instance_id = i.instance_id AND a.job_id = @job AND a.generation = @generation\r\nWHERE i.instance_id <> @id AND i.heartbeat_at > clock_timestamp() - @ttl\r\n    AND (a.instance_id IS NULL OR a.error IS NOT NULL)\r\nORDER BY i.instance_id", connection);
+		await using NpgsqlCommand command = new(
+			"""
+			SELECT i.instance_id, i.host, a.error
+			FROM tenant_transfer_instances i
+			LEFT JOIN tenant_transfer_freeze_ack a
+			    ON a.instance_id = i.instance_id AND a.job_id = @job AND a.generation = @generation
+			WHERE i.instance_id <> @id AND i.heartbeat_at > clock_timestamp() - @ttl
+			    AND (a.instance_id IS NULL OR a.error IS NOT NULL)
+			ORDER BY i.instance_id
+			""", connection);
 		// Here @id is our own instance, which is excluded from the result.
 		AddKey(command, jobId, generation, ownInstanceId);
 		command.Parameters.AddWithValue("ttl", options.InstanceTtl);
