@@ -85,7 +85,16 @@ namespace Elladex.Messaging.Services
             {
                 var config = new StreamConfig(stream, [stream.ToLowerInvariant() + ".>"]);
                 configure(config);
-                await js.CreateOrUpdateStreamAsync(config, ct);
+                try
+                {
+                    await js.CreateOrUpdateStreamAsync(config, ct);
+                }
+                catch (NatsJSApiException)
+                {
+                    // Another instance created the same stream at the same moment ("subjects overlap"):
+                    // now that it exists, the second call updates it.
+                    await js.CreateOrUpdateStreamAsync(config, ct);
+                }
             }
         }
 
