@@ -6,6 +6,8 @@ using Elladex.Messaging.TenantOps.Commands;
 using Elladex.Messaging.TenantOps.Requests;
 using Elladex.Nats.Subscriptions;
 using NATS.Client.Core;
+using NATS.Client.JetStream;
+using NATS.Client.JetStream.Models;
 
 namespace Elladex.TenantTransfer.Messaging;
 
@@ -32,16 +34,16 @@ internal sealed class TenantTransferSubscriptionService(
         // stream.
         SubscribeJs(
             "TENANT_OPS",
-            new NATS.Client.JetStream.Models.ConsumerConfig(
+            new ConsumerConfig(
                 $"tenant_transfer_{_service}_commands")
             {
                 FilterSubject = TenantOpsJetStreamSubjects.Commands(_service).Subject,
-                DeliverPolicy = NATS.Client.JetStream.Models.ConsumerConfigDeliverPolicy.All,
-                AckPolicy = NATS.Client.JetStream.Models.ConsumerConfigAckPolicy.Explicit,
+                DeliverPolicy = ConsumerConfigDeliverPolicy.All,
+                AckPolicy = ConsumerConfigAckPolicy.Explicit,
                 AckWait = TimeSpan.FromMinutes(1),
                 MaxAckPending = 1
             },
-            new NATS.Client.JetStream.NatsJSFetchOpts { MaxMsgs = 1 })
+            new NatsJSFetchOpts { MaxMsgs = 1 })
             .AddJetStreamListener<PreflightCommand>()
             .AddJetStreamListener<PrepareCommand>()
             .AddJetStreamListener<CopyCommand>()
@@ -53,17 +55,17 @@ internal sealed class TenantTransferSubscriptionService(
         // Решения координатора идут через отдельного потребителя потока управления.
         SubscribeJs(
             "TENANT_OPS",
-            new NATS.Client.JetStream.Models.ConsumerConfig(
+            new ConsumerConfig(
                 $"tenant_transfer_{_service}_control")
             {
                 FilterSubject = TenantOpsJetStreamSubjects.Control(_service).Subject,
-                DeliverPolicy = NATS.Client.JetStream.Models.ConsumerConfigDeliverPolicy.All,
-                AckPolicy = NATS.Client.JetStream.Models.ConsumerConfigAckPolicy.Explicit,
+                DeliverPolicy = ConsumerConfigDeliverPolicy.All,
+                AckPolicy = ConsumerConfigAckPolicy.Explicit,
                 // Минутой больше, чем срок остановки исполнения.
                 AckWait = options.Value.DrainTimeout + TimeSpan.FromMinutes(1),
                 MaxAckPending = 1
             },
-            new NATS.Client.JetStream.NatsJSFetchOpts { MaxMsgs = 1 })
+            new NatsJSFetchOpts { MaxMsgs = 1 })
             .AddJetStreamListener<FreezeCommand>()
             .AddJetStreamListener<UnfreezeCommand>()
             .AddJetStreamListener<CancelCommand>();
